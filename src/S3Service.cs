@@ -1,0 +1,86 @@
+using Amazon.S3;
+using Amazon.S3.Model;
+using Amazon.S3.Transfer;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+
+namespace S3FileUploader.Service
+{
+    public class S3Service
+    {
+        private readonly ILogger<S3Service> _logger;
+        private readonly IAmazonS3 amazonS3 = null;
+
+        /// <summary>
+        /// Region and access keys are read once here, so configuration changes only take effect
+        /// when a new instance is created.
+        /// </summary>
+        public S3Service(ILogger<S3Service> logger, IConfiguration configuration)
+        {
+            _logger = logger;
+            var region = Amazon.RegionEndpoint.GetBySystemName(configuration["AmazonS3:Region"]);
+            amazonS3 = new AmazonS3Client(configuration["AmazonS3:AWSAccessKeyId"], configuration["AmazonS3:AWSSecretAccessKey"], region);
+        }
+
+        /// <summary>
+        /// Failures are logged and not rethrown, so callers cannot tell a failed upload from a
+        /// successful one.
+        /// </summary>
+        public void UploadFile(string bucketName, string fileName, Stream fileStream)
+        {
+            try
+            {
+                var transferUtility = new TransferUtility(amazonS3);
+                transferUtility.Upload(fileStream, bucketName, fileName);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Failed to upload file {0}", fileName);
+            }
+        }
+
+        /// <summary>
+        /// The caller owns the returned stream and must dispose it. Failures are logged and
+        /// rethrown.
+        /// </summary>
+        public Stream DownloadFile(string bucketName, string fileName)
+        {
+            try
+            {
+                var transferUtility = new TransferUtility(amazonS3);
+                var result = transferUtility.OpenStream(bucketName, fileName);
+                return result;
+            }
+            catch (Exception)
+            {
+                _logger.LogError("Failed to download file {0}", fileName);
+                throw;
+            }
+        }
+
+
+        /// <summary>
+        /// Makes one ListObjectsV2 call with no continuation token, so at most one page of keys (up
+        /// to 1000) is returned. An empty bucket gives an empty list.
+        /// </summary>
+        public List<string> GetFiles(string bucketName)
+        {
+            try
+            {
+                var listObjRequest = new ListObjectsV2Request();
+                listObjRequest.BucketName = bucketName;
+                var response = amazonS3.ListObjectsV2(listObjRequest);
+                return response.S3Objects.Select(o => o.Key).ToList();
+            }
+            catch (Exception)
+            {
+                _logger.LogError("Failed to get files from bucket {0}", bucketName);
+                throw;
+            }
+        }
+    }
+}
