@@ -64,8 +64,8 @@ namespace S3FileUploader.Service
 
 
         /// <summary>
-        /// Makes one ListObjectsV2 call with no continuation token, so at most one page of keys (up
-        /// to 1000) is returned. An empty bucket gives an empty list.
+        /// Follows the ListObjectsV2 continuation token while the listing is truncated, so every key
+        /// is returned. An empty bucket gives an empty list.
         /// </summary>
         public List<string> GetFiles(string bucketName)
         {
@@ -73,8 +73,16 @@ namespace S3FileUploader.Service
             {
                 var listObjRequest = new ListObjectsV2Request();
                 listObjRequest.BucketName = bucketName;
-                var response = amazonS3.ListObjectsV2(listObjRequest);
-                return response.S3Objects.Select(o => o.Key).ToList();
+                var files = new List<string>();
+                ListObjectsV2Response response;
+                do
+                {
+                    response = amazonS3.ListObjectsV2(listObjRequest);
+                    files.AddRange(response.S3Objects.Select(o => o.Key));
+                    listObjRequest.ContinuationToken = response.NextContinuationToken;
+                }
+                while (response.IsTruncated);
+                return files;
             }
             catch (Exception)
             {

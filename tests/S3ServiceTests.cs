@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using S3FileUploader.Service;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using Xunit;
 
@@ -28,6 +29,17 @@ namespace S3FileUploader.Tests
             {
                 Assert.Equal("hello", reader.ReadToEnd());
             }
+        }
+
+        [Fact]
+        public void GetFilesNamesEveryFile()
+        {
+            Assert.Empty(_service.GetFiles("empty"));
+            for (var i = 0; i < 1001; i++)
+            {
+                _service.UploadFile("files", "many/" + i, new MemoryStream(new byte[1]));
+            }
+            Assert.Equal(1001, _service.GetFiles("files").Count(f => f.StartsWith("many/")));
         }
 
         [Fact]
