@@ -27,8 +27,7 @@ namespace S3FileUploader.Service
         }
 
         /// <summary>
-        /// Failures are logged and not rethrown, so callers cannot tell a failed upload from a
-        /// successful one.
+        /// Failures are logged and rethrown.
         /// </summary>
         public void UploadFile(string bucketName, string fileName, Stream fileStream)
         {
@@ -40,6 +39,7 @@ namespace S3FileUploader.Service
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Failed to upload file {0}", fileName);
+                throw;
             }
         }
 

@@ -45,6 +45,7 @@ namespace S3FileUploader.Tests
         [Fact]
         public void FailuresThrow()
         {
+            Assert.Throws<AmazonS3Exception>(() => _service.UploadFile("missing", "a.txt", new MemoryStream(new byte[1])));
             Assert.Throws<AmazonS3Exception>(() => _service.DownloadFile("files", "missing.txt"));
             Assert.Throws<AmazonS3Exception>(() => _service.GetFiles("missing"));
         }
