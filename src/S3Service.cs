@@ -52,8 +52,7 @@ namespace S3FileUploader.Service
             try
             {
                 var transferUtility = new TransferUtility(amazonS3);
-                var result = transferUtility.OpenStream(bucketName, fileName);
-                return result;
+                return transferUtility.OpenStream(bucketName, fileName);
             }
             catch (Exception)
             {
